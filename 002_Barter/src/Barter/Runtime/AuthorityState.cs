@@ -1,0 +1,83 @@
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using ZalraRia.Barter.Trading;
+using ZalraRia.Meadworks.Crucible;
+using CruciblePlugin = ZalraRia.Meadworks.Crucible.Plugin;
+
+namespace ZalraRia.Barter.Runtime;
+
+internal static class AuthorityState
+{
+    private static AuthenticatedStateStore? store;
+    private static World? storedWorld;
+    private static string? storedPath;
+    private static FileHelpers.FileSource storedSource;
+
+    internal static bool IsAuthority => ZNet.instance != null && ZNet.instance.IsServer();
+
+        private static string ObjectId(ZDO zdo) => zdo.m_uid.UserID.ToString(CultureInfo.InvariantCulture) + ":" + zdo.m_uid.ID.ToString(CultureInfo.InvariantCulture);
+        private static AuthenticatedStateStore Store
+    {
+        get
+        {
+            World world = ZNet.World ?? throw new InvalidOperationException("Authority world save is unavailable");
+            string path = world.IsChunkedSave() ? Path.Combine(world.GetSaveDirectory(world.m_fileSource), "Barter.Authority") : world.GetDBPath() + ".Barter.Authority";
+            if (store == null || storedWorld != world || storedPath != path || storedSource != world.m_fileSource)
+            {
+                AuthenticatedStateStore created = new(path, world.m_fileSource == FileHelpers.FileSource.Cloud ? new WorldAuthorityStorage(world.m_fileSource) : null, world.m_needsDB || FileHelpers.Exists(world.GetDBPath(), world.m_fileSource));
+                if (store != null && storedWorld == world)
+                {
+                    // A CDB or other world directory can intentionally reuse a world name
+                    // while its object identifiers are unrelated. Keep the already
+                    // qualified state of THIS open world instead of proving ownership
+                    // from a mutable display name or an unrelated future save target.
+                    created.ImportFrom(CruciblePlugin.Session.WorldId, store, allowSuccessor: true);
+                }
+                else if (world.IsChunkedSave())
+                {
+                    created.ImportFrom(CruciblePlugin.Session.WorldId, new AuthenticatedStateStore(world.GetDBPath() + ".Barter.Authority", world.m_fileSource == FileHelpers.FileSource.Cloud ? new WorldAuthorityStorage(world.m_fileSource) : null, false), allowSuccessor: false);
+                }
+                created.ImportLocal(CruciblePlugin.Session.WorldId, Path.Combine(BepInEx.Paths.ConfigPath, "Barter.Authority"));
+                store = created;
+                storedWorld = world;
+                storedPath = path;
+                storedSource = world.m_fileSource;
+            }
+            return store;
+        }
+    }
+
+    internal static string Read(ZDO zdo, string field, string displayMirror = "")
+    {
+        using RefillTiming.Span measured = RefillTiming.Measure(RefillTiming.Operation.StateRead);
+        // A non-authority display retains its local presentation value. The
+        // transaction and confirmation paths require authority explicitly.
+        if (!IsAuthority) return displayMirror;
+        if (zdo == null || !CruciblePlugin.IsReady || !CruciblePlugin.Session.AuthorityReady) throw new InvalidOperationException("Authority state is unavailable");
+        zdo.SetOwner(ZDOMan.GetSessionID());
+        return Store.Read(CruciblePlugin.Session.WorldId, ObjectId(zdo), field);
+    }
+
+    internal static void Write(ZDO zdo, string field, string value)
+    {
+        using RefillTiming.Span measured = RefillTiming.Measure(RefillTiming.Operation.StateWrite);
+        if (!IsAuthority || zdo == null || !CruciblePlugin.IsReady || !CruciblePlugin.Session.AuthorityReady) throw new InvalidOperationException("Only the ready authority writes trader state");
+        zdo.SetOwner(ZDOMan.GetSessionID());
+        Store.Write(CruciblePlugin.Session.WorldId, ObjectId(zdo), field, value);
+    }
+
+    internal static string[]? Fields(ZDO zdo, string prefix)
+    {
+        if (!IsAuthority || zdo == null || !CruciblePlugin.IsReady || !CruciblePlugin.Session.AuthorityReady) throw new InvalidOperationException("Authority state is unavailable");
+        return Store.Fields(CruciblePlugin.Session.WorldId, ObjectId(zdo), prefix);
+    }
+
+    internal static void Remove(ZDO zdo, string field)
+    {
+        if (!IsAuthority || zdo == null || !CruciblePlugin.IsReady || !CruciblePlugin.Session.AuthorityReady) throw new InvalidOperationException("Authority state is unavailable");
+        Store.Remove(CruciblePlugin.Session.WorldId, ObjectId(zdo), field);
+    }
+}
