@@ -8,6 +8,7 @@ using UnityEngine;
 using Jotunn.Utils;
 using ZalraRia.Cyribex.Crucible;
 using ZalraRia.Barter.Lists;
+using ZalraRia.Barter.Runtime.Hooks;
 
 namespace ZalraRia.Barter.Runtime
 {
@@ -97,7 +98,7 @@ namespace ZalraRia.Barter.Runtime
             string legacy = "com.zalraria.barter.cfg";
             LegacyFileResult outcome = LegacyFileMigration.PrepareSettings(
                 directory, legacy, System.IO.Path.GetFileName(Config.ConfigFilePath));
-            if (outcome.Outcome == LegacyFileOutcome.Prepared)
+            if (outcome.Outcome == LegacyFileOutcome.Migrated)
             {
                 Config.Reload();
                 Log.Info("Settings carried over from " + legacy
@@ -105,7 +106,7 @@ namespace ZalraRia.Barter.Runtime
                              ? "; the old file is kept as " + System.IO.Path.GetFileName(outcome.Backup) + "."
                              : ". " + outcome.Problem));
             }
-            else if (outcome.Outcome == LegacyFileOutcome.Blocked)
+            else if (outcome.Outcome == LegacyFileOutcome.KeptNew)
             {
                 Log.Info(legacy + " was left untouched because "
                          + System.IO.Path.GetFileName(Config.ConfigFilePath) + " already exists.");

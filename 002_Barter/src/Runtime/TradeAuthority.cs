@@ -7,9 +7,9 @@ using System.Threading;
 using System.Threading.Tasks;
 using BepInEx;
 using ZalraRia.Barter.Trading;
-using ZalraRia.Meadworks.Crucible;
+using ZalraRia.Cyribex.Crucible;
 using UnityEngine;
-using CruciblePlugin = ZalraRia.Meadworks.Crucible.Plugin;
+using CruciblePlugin = ZalraRia.Cyribex.Crucible.Plugin;
 
 namespace ZalraRia.Barter.Runtime;
 

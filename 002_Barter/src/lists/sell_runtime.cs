@@ -3,6 +3,7 @@ namespace ZalraRia.Barter.Runtime;
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using ZalraRia.Barter.Lists;
 using ZalraRia.Barter.Trading;
 using HarmonyLib;
 using UnityEngine;
@@ -48,7 +49,7 @@ internal static class SellService
       bool         cv    = Plugin.Settings.GetFor<bool>(Barter.Config.BarterSettings.Lists.CommonValuables, name);
       Barter.Trading.SellPriceTable prices = Barter.Trading.SellPriceTable.Build(
         book.Sell(name, cv), TradeWorld.Instance);
-      int    sellFactor    = Purses.SellFactor(trader);
+      float  sellFactor    = Purses.SellFactor(trader);
       float  qualityFactor = Plugin.Settings.GetFor<float>(
         Barter.Config.BarterSettings.Lists.QualityPriceMultiplier, name);
       Barter.Trading.SellSettings settings = new Barter.Trading.SellSettings(
@@ -376,7 +377,7 @@ internal static class SellService
         break;
     }
     return needed == 0 && SafeTradeInventory.CanFitExchange(inventory, takes,
-      SafeTradeInventory.Template(currency, currency.m_itemData.m_quality), price);
+      SafeTradeInventory.Template(currency, currency.m_itemData.m_quality, false), price);
   }
 
   private static bool SameCurrencyAsTrader(SellOffer offer, StoreGui store)

@@ -4,8 +4,8 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using ZalraRia.Barter.Trading;
-using ZalraRia.Meadworks.Crucible;
-using CruciblePlugin = ZalraRia.Meadworks.Crucible.Plugin;
+using ZalraRia.Cyribex.Crucible;
+using CruciblePlugin = ZalraRia.Cyribex.Crucible.Plugin;
 
 namespace ZalraRia.Barter.Runtime;
 
@@ -34,11 +34,11 @@ internal static class AuthorityState
                     // while its object identifiers are unrelated. Keep the already
                     // qualified state of THIS open world instead of proving ownership
                     // from a mutable display name or an unrelated future save target.
-                    created.ImportFrom(CruciblePlugin.Session.WorldId, store, allowSuccessor: true);
+                    created.ImportFrom(CruciblePlugin.Session.WorldId, store, replaceExisting: true);
                 }
                 else if (world.IsChunkedSave())
                 {
-                    created.ImportFrom(CruciblePlugin.Session.WorldId, new AuthenticatedStateStore(world.GetDBPath() + ".Barter.Authority", world.m_fileSource == FileHelpers.FileSource.Cloud ? new WorldAuthorityStorage(world.m_fileSource) : null, false), allowSuccessor: false);
+                    created.ImportFrom(CruciblePlugin.Session.WorldId, new AuthenticatedStateStore(world.GetDBPath() + ".Barter.Authority", world.m_fileSource == FileHelpers.FileSource.Cloud ? new WorldAuthorityStorage(world.m_fileSource) : null, false), replaceExisting: false);
                 }
                 created.ImportLocal(CruciblePlugin.Session.WorldId, Path.Combine(BepInEx.Paths.ConfigPath, "Barter.Authority"));
                 store = created;
@@ -52,7 +52,7 @@ internal static class AuthorityState
 
     internal static string Read(ZDO zdo, string field, string displayMirror = "")
     {
-        using RefillTiming.Span measured = RefillTiming.Measure(RefillTiming.Operation.StateRead);
+        using RefillTiming.Span measured = RefillTiming.Measure(RefillTiming.Operation.AuthorityRead);
         // A non-authority display retains its local presentation value. The
         // transaction and confirmation paths require authority explicitly.
         if (!IsAuthority) return displayMirror;
@@ -63,7 +63,7 @@ internal static class AuthorityState
 
     internal static void Write(ZDO zdo, string field, string value)
     {
-        using RefillTiming.Span measured = RefillTiming.Measure(RefillTiming.Operation.StateWrite);
+        using RefillTiming.Span measured = RefillTiming.Measure(RefillTiming.Operation.AuthorityWrite);
         if (!IsAuthority || zdo == null || !CruciblePlugin.IsReady || !CruciblePlugin.Session.AuthorityReady) throw new InvalidOperationException("Only the ready authority writes trader state");
         zdo.SetOwner(ZDOMan.GetSessionID());
         Store.Write(CruciblePlugin.Session.WorldId, ObjectId(zdo), field, value);

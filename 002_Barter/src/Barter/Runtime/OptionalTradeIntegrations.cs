@@ -1,8 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.Reflection;
-using ZalraRia.Meadworks.Crucible;
-using CruciblePlugin = ZalraRia.Meadworks.Crucible.Plugin;
+using ZalraRia.Cyribex.Crucible;
+using CruciblePlugin = ZalraRia.Cyribex.Crucible.Plugin;
 namespace ZalraRia.Barter.Runtime;
 internal static class OptionalTradeIntegrations
 {

@@ -1,5 +1,5 @@
 using System;
-using ZalraRia.Meadworks.Crucible;
+using ZalraRia.Cyribex.Crucible;
 
 namespace ZalraRia.Barter.Runtime
 {

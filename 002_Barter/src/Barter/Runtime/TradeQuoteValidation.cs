@@ -8,7 +8,7 @@ using ZalraRia.Barter.Config;
 using ZalraRia.Barter.Currency;
 using ZalraRia.Barter.Lists;
 using ZalraRia.Barter.Trading;
-using ZalraRia.Meadworks.Crucible;
+using ZalraRia.Cyribex.Crucible;
 
 namespace ZalraRia.Barter.Runtime
 {
@@ -33,11 +33,11 @@ namespace ZalraRia.Barter.Runtime
             if (!TraderAuthority.TryValidate(traderZdo, out UnityEngine.Vector3 _)) { return false; }
            if (!TryActor(context, traderZdo, out Player player)) { return false; }
            if (request.Amount <= 0 || request.Quality <= 0 || request.LotSize <= 0 || request.Price <= 0) { return false; }
-           if (request.Service != (byte)BoundaryCatalog.ServiceKind.None)
+           if (request.Service != TradeService.Store)
            {
                // Service quotes are validated against the object that owns the service.
                global::ZDO owner = global::ZDOMan.instance?.GetZDO(new global::ZDOID(request.TraderUser, request.TraderId));
-               bool local = context.IsLocal && (request.Service == (byte)BoundaryCatalog.ServiceKind.Character
+               bool local = context.IsLocal && (request.Service == TradeService.Buyback
                    ? TradeAuthority.HasCharacterReceipt(request.Receipt)
                    : TradeEvidence.MatchesInventory(request, false));
                bool serviceOk = owner != null && TradeFeatures.Validate(context.ActorId, request, trader, owner, out purseDelta, local);

@@ -4,7 +4,7 @@ using System.Linq;
 using ZalraRia.Barter.Availability;
 using ZalraRia.Barter.Lists;
 using ZalraRia.Barter.Trading;
-using ZalraRia.Meadworks.Crucible;
+using ZalraRia.Cyribex.Crucible;
 using UnityEngine;
 
 namespace ZalraRia.Barter.Runtime;
@@ -38,7 +38,7 @@ internal sealed class WorldAuthorityStorage : IAuthorityStorage
     public bool Exists(string path) { return FileHelpers.Exists(NativePath(path), source); }
     public byte[] Read(string path, int maximumBytes)
     {
-        using var measured = RefillTiming.Measure(RefillTiming.Operation.ReadAuthorityStore);
+        using var measured = RefillTiming.Measure(RefillTiming.Operation.CloudRead);
         path = NativePath(path);
         if (FileHelpers.GetFileSize(path, source) > (ulong)maximumBytes)
             throw new InvalidDataException("Authority file bound");
@@ -74,20 +74,20 @@ internal sealed class WorldAuthorityStorage : IAuthorityStorage
     }
     public void WriteNew(string path, byte[] bytes)
     {
-        using var measured = RefillTiming.Measure(RefillTiming.Operation.WritePendingAuthority);
+        using var measured = RefillTiming.Measure(RefillTiming.Operation.CloudWrite);
         path = NativePath(path);
         if (Exists(path)) throw new IOException("Authority pending file already exists");
         var writer = new FileWriter(path, Splatform.CloudStorageFileGrouping.Root, source: source);
         if (writer.Status != FileWriter.WriterStatus.Open)
             throw new IOException("Authority storage could not open pending file");
         try { writer.m_binary.Write(bytes); }
-        finally { using var commit = RefillTiming.Measure(RefillTiming.Operation.CommitPending); writer.Finish(); }
+        finally { using var commit = RefillTiming.Measure(RefillTiming.Operation.CloudFinish); writer.Finish(); }
         if (writer.Status != FileWriter.WriterStatus.CloseSucceeded || !Read(path, bytes.Length).SequenceEqual(bytes))
             throw new IOException("Authority storage did not commit pending file");
     }
     public void Promote(string pending, string current, string backup)
     {
-        using var measured = RefillTiming.Measure(RefillTiming.Operation.PromoteAuthority);
+        using var measured = RefillTiming.Measure(RefillTiming.Operation.Promote);
         pending = NativePath(pending);
         current = NativePath(current);
         backup = NativePath(backup);

@@ -6,7 +6,7 @@ using ZalraRia.Barter.Availability;
 using ZalraRia.Barter.Config;
 using ZalraRia.Barter.Lists;
 using ZalraRia.Barter.Trading;
-using ZalraRia.Meadworks.Crucible;
+using ZalraRia.Cyribex.Crucible;
 using UnityEngine;
 
 namespace ZalraRia.Barter.Runtime;
@@ -18,7 +18,7 @@ internal static class BuybackService
         try
         {
             Trader trader = store?.m_trader;
-            if (!Plugin.Active || !ZalraRia.Meadworks.Crucible.Plugin.Session.IsAuthority || trader == null || Player.m_localPlayer == null
+            if (!Plugin.Active || !ZalraRia.Cyribex.Crucible.Plugin.Session.IsAuthority || trader == null || Player.m_localPlayer == null
                 || !Plugin.Settings.GetFor(BarterSettings.Services.BuybackEnabled,
                     TradeWorld.TraderName(trader))) return Array.Empty<BuybackOffer>();
             var znv = trader.GetComponent<ZNetView>();
@@ -68,7 +68,7 @@ internal static class RepairService
     {
         var rows = new List<RepairOffer>();
         Trader trader = store?.m_trader;
-        if (!Plugin.Active || !ZalraRia.Meadworks.Crucible.Plugin.Session.IsAuthority || trader == null || Player.m_localPlayer == null
+        if (!Plugin.Active || !ZalraRia.Cyribex.Crucible.Plugin.Session.IsAuthority || trader == null || Player.m_localPlayer == null
             || !Plugin.Settings.GetFor(BarterSettings.Services.RepairEnabled, TradeWorld.TraderName(trader)))
             return rows;
         string trader_name = TradeWorld.TraderName(trader); ItemDrop currency = Currencies.OfTrader(trader_name);

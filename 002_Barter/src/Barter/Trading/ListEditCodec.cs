@@ -1,6 +1,6 @@
 using System.IO;
 using System.Text;
-using ZalraRia.Meadworks.Crucible;
+using ZalraRia.Cyribex.Crucible;
 
 namespace ZalraRia.Barter.Runtime;
 

@@ -1,6 +1,5 @@
-using ZalraRia.Meadworks.Crucible;
-using ZalraRia.Barter.Graph.Model;
-using ZalraRia.Barter.Runtime.Model;
+using ZalraRia.Cyribex.Crucible;
+using ZalraRia.Barter.Lists;
 using HarmonyLib;
 using System.Linq;
 using UnityEngine;
@@ -20,8 +19,8 @@ internal sealed class TradePermit
         this.generation = generation;
     }
 
-    internal bool IsCurrent => !finished && Plugin.Active && Meadworks.Crucible.Plugin.IsReady &&
-        Meadworks.Crucible.Plugin.Session.AuthorityReady && Meadworks.Crucible.Plugin.Session.Generation == generation;
+    internal bool IsCurrent => !finished && Plugin.Active && Cyribex.Crucible.Plugin.IsReady &&
+        Cyribex.Crucible.Plugin.Session.AuthorityReady && Cyribex.Crucible.Plugin.Session.Generation == generation;
     internal void Finish(bool success) { if (!finished) { finished = true; TradeAuthority.Finish(request, success); } }
 }
 
