@@ -109,7 +109,7 @@ namespace ZalraRia.Barter.Runtime
             if (SellService.Revision != shownRevision) ShowOffers();
             if (Time.unscaledTime >= nextPurse) ShowPurse();
             bool blocked = TradeAuthority.RecoveryBlocked;
-            recovery.text = TradeAuthority.RecoveryStatus;
+            recovery.text = TradeAuthority.RecoveryStatus + Held();
             recover.gameObject.SetActive(blocked);
             recover.interactable = !TradeAuthority.RecoveryInFlight;
             lists.gameObject.SetActive(ListEditor.CanEdit);
@@ -151,6 +151,17 @@ namespace ZalraRia.Barter.Runtime
                 rows[row].GetComponentInChildren<TMP_Text>(true).text = (ReferenceEquals(offer, SellService.Selected) ? "> " : "")
                     + BarterText.Format("sell_row", offer.Amount, name, offer.Price, Currencies.Name(TradeWorld.Item(offer.Currency)));
             }
+        }
+
+        /// <summary>What an exchange that could not be rolled back took from the inventory.</summary>
+        private static string Held()
+        {
+            IReadOnlyList<SafeTradeInventory.Take> held = SafeTradeInventory.RecoveryItems(Player.m_localPlayer.GetInventory());
+            if (held.Count == 0) return string.Empty;
+            var names = new List<string>();
+            foreach (SafeTradeInventory.Take take in held)
+                names.Add(take.Amount + "x " + Localization.instance.Localize(take.Item.m_shared.m_name));
+            return "\n" + BarterText.Format("trade_recovery_items", string.Join(", ", names));
         }
 
         private static void ShowPurse()

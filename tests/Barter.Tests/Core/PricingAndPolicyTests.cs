@@ -38,6 +38,8 @@ public class PricingAndPolicyTests
         Assert.Equal(500, up);
         Assert.True(PurseRefill.TryReplenish(900, 0, 1, rules, out int top)); // never refilled: due
         Assert.Equal(1000, top);                                               // no overshoot
+        Assert.True(PurseRefill.TryReplenish(1500, 5, 7, rules, out int down));
+        Assert.Equal(1400, down);                                              // above it: down by the daily decrease
         Assert.False(PurseRefill.TryReplenish(1000, 5, 9, rules, out _));     // nothing to change
     }
 

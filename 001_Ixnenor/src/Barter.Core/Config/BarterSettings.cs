@@ -14,7 +14,7 @@ public static class BarterSettings
         public static readonly BarterSetting<int> MinimumBalance = new("Purse", "Minimum Balance", 0,
             "The least a purse holds after a refill.", minimum: 0, maximum: 1_000_000_000);
         public static readonly BarterSetting<int> MaximumBalance = new("Purse", "Maximum Balance", 4000,
-            "The most a purse holds after a refill; a new purse starts here.", minimum: 0, maximum: 1_000_000_000);
+            "A new purse starts here, and refills move a purse back toward it.", minimum: 0, maximum: 1_000_000_000);
         public static readonly BarterSetting<int> DailyIncrease = new("Purse", "Daily Increase", 500,
             "How much a refill adds to a purse below its maximum.", minimum: 0, maximum: 1_000_000_000);
         public static readonly BarterSetting<int> DailyDecrease = new("Purse", "Daily Decrease", 250,

@@ -10,7 +10,7 @@ public static class PurseRefill
 
     /// <summary>
     /// The balance after a refill on <paramref name="day"/>: moved toward <see cref="Initial"/> by
-    /// DailyIncrease or DailyDecrease, clamped into [Minimum, Maximum]. False when not due
+    /// DailyIncrease or DailyDecrease, never below Minimum. False when not due
     /// (fewer than ReplenishDays since <paramref name="lastDay"/>; 0 = never) or nothing changes.
     /// </summary>
     public static bool TryReplenish(int balance, int lastDay, int day, PurseRules rules, out int target)
@@ -20,7 +20,7 @@ public static class PurseRefill
         long initial = Initial(rules), next = balance;
         if (next < initial) next = Math.Min(initial, next + Math.Max(0, rules.DailyIncrease));
         else if (next > initial) next = Math.Max(initial, next - Math.Max(0, rules.DailyDecrease));
-        target = (int)Math.Clamp(next, Math.Max(0, rules.Minimum), initial);
+        target = (int)Math.Max(next, Math.Max(0, rules.Minimum));
         return target != balance;
     }
 }
