@@ -176,20 +176,12 @@ namespace BepInEx.Configuration
         public bool SaveOnConfigSet { get; set; } = true;
         /// <summary>Values read from the file whose keys are not bound yet.</summary>
         public Dictionary<ConfigDefinition, string> OrphanedEntries { get; } = new Dictionary<ConfigDefinition, string>();
-        public ICollection<ConfigDefinition> Keys => entries.Keys;
         public int Count => entries.Count;
         public ConfigEntryBase this[ConfigDefinition key] => entries[key];
         public ConfigEntryBase this[string section, string key] => entries[new ConfigDefinition(section, key)];
         public bool ContainsKey(ConfigDefinition key) => entries.ContainsKey(key);
         public bool Remove(ConfigDefinition key) => entries.Remove(key);
-        public bool TryGetEntry<T>(string section, string key, out ConfigEntry<T> entry)
-        {
-            entry = entries.TryGetValue(new ConfigDefinition(section, key), out ConfigEntryBase found) ? found as ConfigEntry<T> : null;
-            return entry != null;
-        }
-
         public event EventHandler<SettingChangedEventArgs> SettingChanged;
-        public event EventHandler ConfigReloaded;
 
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description)
             => Bind(new ConfigDefinition(section, key), defaultValue, new ConfigDescription(description));
@@ -234,7 +226,6 @@ namespace BepInEx.Configuration
                 foreach (var pair in read) if (!entries.ContainsKey(pair.Key)) OrphanedEntries[pair.Key] = pair.Value;
                 foreach (var pair in read) if (entries.TryGetValue(pair.Key, out ConfigEntryBase entry)) entry.SetSerializedValue(pair.Value);
             }
-            ConfigReloaded?.Invoke(this, EventArgs.Empty);
         }
 
         public void Save()

@@ -73,9 +73,7 @@ namespace BepInEx
     /// <summary>BepInEx folders; the host points ConfigPath at its own folder.</summary>
     public static class Paths
     {
-        public static string BepInExRootPath { get; set; } = Path.Combine(Environment.CurrentDirectory, "BepInEx");
         public static string ConfigPath { get; set; } = Path.Combine(Environment.CurrentDirectory, "BepInEx", "config");
-        public static string PluginPath { get; set; } = Path.Combine(Environment.CurrentDirectory, "BepInEx", "plugins");
     }
 }
 

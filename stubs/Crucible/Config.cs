@@ -77,5 +77,4 @@ public static class CyribexBlockedOptions
         if (entry != null) tracked.Remove(entry);
     }
 
-    public static bool IsTracked(ConfigEntryBase entry) => entry != null && tracked.ContainsKey(entry);
 }

@@ -33,11 +33,9 @@ public class Player : MonoBehaviour
 
     public Inventory GetInventory() => m_inventory;
     public long GetPlayerID() => m_playerID;
-    public string GetPlayerName() => m_playerName;
     public string GetHoverName() => m_playerName;
     public void SetPlayerID(long playerID, string name) { m_playerID = playerID; m_playerName = name ?? ""; }
     public bool HaveUniqueKey(string name) => m_uniques.Contains(name);
-    public void AddUniqueKey(string name) => m_uniques.Add(name);
     public bool IsMaterialKnown(string sharedName) => m_knownMaterial.Contains(sharedName);
     public void AddKnownItem(ItemDrop.ItemData item) => m_knownMaterial.Add(item.m_shared.m_name);
     public void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null)
@@ -92,8 +90,6 @@ public class PlayerProfile
     }
     string FilePath => Path.Combine(Utils.GetSaveDataPath(FileHelpers.FileSource.Local), "characters", m_filename + ".fch");
     public long GetPlayerID() => m_playerID;
-    public string GetName() => m_playerName;
-    public bool HaveSavedData => m_playerData != null;
     public void SavePlayerData(Player player) { var pkg = new ZPackage(); player.Save(pkg); m_playerData = pkg.GetArray(); }
     public void LoadPlayerData(Player player)
     {
@@ -141,9 +137,7 @@ public class Localization
     readonly Dictionary<string, string> m_translations = new Dictionary<string, string>();
     string m_language = "English";
     public string GetSelectedLanguage() => m_language;
-    public void SetLanguage(string language) => m_language = language;
     public void AddWord(string key, string value) => m_translations[key] = value;
-    public bool TryTranslate(string word, out string translated) => m_translations.TryGetValue(word, out translated);
     internal static void Reset() => s_instance = null;
 
     public string Localize(string text)

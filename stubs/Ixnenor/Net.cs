@@ -53,18 +53,14 @@ public class ZPackage
     public void Write(Vector2i v) { writer.Write(v.x); writer.Write(v.y); }
     public void Write(ZDOID v) { writer.Write(v.UserID); writer.Write(v.ID); }
     public int ReadInt() => reader.ReadInt32();
-    public uint ReadUInt() => reader.ReadUInt32();
     public long ReadLong() => reader.ReadInt64();
     public float ReadSingle() => reader.ReadSingle();
     public double ReadDouble() => reader.ReadDouble();
     public bool ReadBool() => reader.ReadBoolean();
     public string ReadString() => reader.ReadString();
-    public byte[] ReadByteArray() => reader.ReadBytes(reader.ReadInt32());
     public Vector3 ReadVector3() => new Vector3(reader.ReadSingle(), reader.ReadSingle(), reader.ReadSingle());
     public Vector2i ReadVector2i() => new Vector2i(reader.ReadInt32(), reader.ReadInt32());
-    public ZDOID ReadZDOID() => new ZDOID(reader.ReadInt64(), reader.ReadUInt32());
     public byte[] GetArray() { writer.Flush(); return stream.ToArray(); }
-    public string GetBase64() => Convert.ToBase64String(GetArray());
 }
 
 public readonly struct ZDOID : IEquatable<ZDOID>
@@ -73,7 +69,6 @@ public readonly struct ZDOID : IEquatable<ZDOID>
     public ZDOID(long userID, uint id) { UserID = userID; ID = id; }
     public long UserID { get; }
     public uint ID { get; }
-    public bool IsNone() => UserID == 0 && ID == 0;
     public bool Equals(ZDOID other) => UserID == other.UserID && ID == other.ID;
     public override bool Equals(object obj) => obj is ZDOID other && Equals(other);
     public override int GetHashCode() => HashCode.Combine(UserID, ID);
@@ -110,7 +105,6 @@ public class ZDO
     public void Set(int hash, string value) => strings[hash] = value ?? "";
     public int GetInt(int hash, int defaultValue = 0) => ints.TryGetValue(hash, out int v) ? v : defaultValue;
     public long GetLong(int hash, long defaultValue = 0) => longs.TryGetValue(hash, out long v) ? v : defaultValue;
-    public float GetFloat(int hash, float defaultValue = 0f) => floats.TryGetValue(hash, out float v) ? v : defaultValue;
     public string GetString(int hash, string defaultValue = "") => strings.TryGetValue(hash, out string v) ? v : defaultValue;
 
     public int GetPrefab() => prefab;
@@ -118,7 +112,6 @@ public class ZDO
     public Vector3 GetPosition() => position;
     public void SetPosition(Vector3 pos) => position = pos;
     public long GetOwner() => owner;
-    public bool HasOwner() => owner != 0;
     public bool IsOwner() => owner == ZDOMan.GetSessionID();
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void SetOwner(long uid) { if (owner != uid) SetOwnerInternal(uid); }
@@ -184,16 +177,6 @@ public class ZDOMan
         if (go) UnityEngine.Object.Destroy(go);
     }
 
-    /// <summary>A replicated object arriving from a peer: created if new, then Deserialize applies the data.</summary>
-    public ZDO ReceiveZDO(ZDOID id, ZPackage data)
-    {
-        bool created = !m_objectsByID.TryGetValue(id, out ZDO zdo);
-        if (created) m_objectsByID[id] = zdo = new ZDO(id, Vector3.zero);
-        zdo.Deserialize(data);
-        if (created && zdo.IsValid() && ZNetScene.instance) ZNetScene.instance.CreateObject(zdo);
-        return zdo;
-    }
-
     internal void Save(BinaryWriter w)
     {
         ZDO[] saved = m_objectsByID.Values.Where(z => z.Persistent).ToArray();
@@ -253,7 +236,6 @@ public class ZNetScene : MonoBehaviour
     public void AddPrefab(GameObject prefab) { m_prefabs.Add(prefab); m_namedPrefabs[prefab.name.GetStableHashCode()] = prefab; }
     public GameObject GetPrefab(int hash) => m_namedPrefabs.TryGetValue(hash, out GameObject go) ? go : null;
     public GameObject GetPrefab(string name) => GetPrefab(name.GetStableHashCode());
-    public int GetPrefabHash(GameObject prefab) => Utils.GetPrefabName(prefab).GetStableHashCode();
     public GameObject FindInstance(ZDO zdo) => zdo != null && m_instances.TryGetValue(zdo, out ZNetView view) && view ? view.gameObject : null;
 
     /// <summary>Instantiates the object a ZDO describes, handing it the ZDO through ZNetView.m_initZDO.</summary>
@@ -282,7 +264,6 @@ public class ZRpc
     public ISocket m_socket;
     public ZRpc(ISocket socket) => m_socket = socket;
     public bool IsConnected() => m_socket != null && m_socket.IsConnected();
-    public ISocket GetSocket() => m_socket;
 }
 
 public class ZNetPeer
@@ -292,7 +273,6 @@ public class ZNetPeer
     public ISocket m_socket;
     public ZDOID m_characterID;
     public string m_playerName = "";
-    public bool m_server;
     public bool IsReady() => m_uid != 0;
 }
 
@@ -323,10 +303,6 @@ public class ZNet : MonoBehaviour
     void Update() { if (m_isServer) m_netTime += Time.deltaTime; }
 
     public bool IsServer() => m_isServer;
-    public bool IsDedicated() => false;
-    public long GetUID() => ZDOMan.GetSessionID();
-    public long GetWorldUID() => World?.m_uid ?? 0;
-    public string GetWorldName() => World?.m_name;
     public ZRpc GetServerRPC() => null;
     public List<ZNetPeer> GetPeers() => m_peers;
     public bool IsAdmin(string hostName) => m_adminList.Contains(hostName);
@@ -374,7 +350,6 @@ public class ZRoutedRpc
     public static ZRoutedRpc instance { get; internal set; }
     readonly Dictionary<string, Action<long, object[]>> handlers = new Dictionary<string, Action<long, object[]>>();
     public void Register<T, U>(string name, Action<long, T, U> f) => handlers[name] = (s, a) => f(s, (T)a[0], (U)a[1]);
-    public void Unregister(string name) => handlers.Remove(name);
     public void InvokeRoutedRPC(string methodName, params object[] parameters) => InvokeRoutedRPC(Everybody, methodName, parameters);
     public void InvokeRoutedRPC(long targetPeerID, string methodName, params object[] parameters)
     {

@@ -122,8 +122,6 @@ public class ZoneSystem : MonoBehaviour
     void OnDestroy() { if (instance == this) instance = null; }
     public bool GetGlobalKey(string name) => m_globalKeys.Contains(name);
     public void SetGlobalKey(string name) => m_globalKeys.Add(name);
-    public void RemoveGlobalKey(string name) => m_globalKeys.Remove(name);
-    public List<string> GetGlobalKeys() => m_globalKeys.ToList();
 }
 
 /// <summary>Day and time of day, from ZNet's world time; UpdateTriggers runs whenever the fraction moves.</summary>
@@ -137,7 +135,6 @@ public class EnvMan : MonoBehaviour
     double Now => ZNet.instance ? ZNet.instance.GetTimeSeconds() : 0;
     public int GetCurrentDay() => (int)(Now / m_dayLengthSec);
     public float GetDayFraction() => (float)(Now % m_dayLengthSec / m_dayLengthSec);
-    public bool IsDay() { float f = GetDayFraction(); return f >= .25f && f <= .75f; }
 
     void Update() => MoveTo(Now);
 

@@ -62,10 +62,6 @@ namespace Jotunn.Utils
     {
         public bool? Browsable;
         public bool? ReadOnly;
-        public bool? IsAdvanced;
-        public bool? HideDefaultButton;
-        public string Category;
-        public string DispName;
         public string Description;
         public int? Order;
         public Action<ConfigEntryBase> CustomDrawer;

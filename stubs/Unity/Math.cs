@@ -69,7 +69,6 @@ namespace UnityEngine
         public static Quaternion identity => new Quaternion(0, 0, 0, 1);
         public static Quaternion Euler(float x, float y, float z) => identity;
         public static Quaternion Euler(Vector3 euler) => identity;
-        public Vector3 eulerAngles => Vector3.zero;
     }
 
     public struct Color : IEquatable<Color>
@@ -77,12 +76,8 @@ namespace UnityEngine
         public float r, g, b, a;
         public Color(float r, float g, float b, float a = 1f) { this.r = r; this.g = g; this.b = b; this.a = a; }
         public static Color white => new Color(1, 1, 1);
-        public static Color black => new Color(0, 0, 0);
         public static Color grey => new Color(.5f, .5f, .5f);
-        public static Color gray => grey;
         public static Color clear => new Color(0, 0, 0, 0);
-        public static Color red => new Color(1, 0, 0);
-        public static Color green => new Color(0, 1, 0);
         public static Color yellow => new Color(1, .92f, .016f);
         public static Color Lerp(Color x, Color y, float t)
         {
@@ -118,7 +113,6 @@ namespace UnityEngine
     public static class Mathf
     {
         public const float PI = MathF.PI;
-        public const float Infinity = float.PositiveInfinity;
         public static float Max(float a, float b) => a > b ? a : b;
         public static int Max(int a, int b) => a > b ? a : b;
         public static float Min(float a, float b) => a < b ? a : b;
@@ -132,8 +126,6 @@ namespace UnityEngine
         public static float Sqrt(float v) => MathF.Sqrt(v);
         public static float Round(float v) => MathF.Round(v);
         public static int RoundToInt(float v) => (int)MathF.Round(v);
-        public static int FloorToInt(float v) => (int)MathF.Floor(v);
         public static int CeilToInt(float v) => (int)MathF.Ceiling(v);
-        public static bool Approximately(float a, float b) => Math.Abs(b - a) < Math.Max(1e-6f * Math.Max(Math.Abs(a), Math.Abs(b)), float.Epsilon * 8f);
     }
 }

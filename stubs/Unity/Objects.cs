@@ -14,7 +14,6 @@ namespace UnityEngine
         internal bool destroyed;
         string objectName = "";
         public virtual string name { get => objectName; set => objectName = value ?? ""; }
-        public int GetInstanceID() => id;
         public override string ToString() => name + " (" + GetType().Name + ")";
         static bool Dead(Object o) => o is null || o.destroyed;
         public static implicit operator bool(Object o) => !Dead(o);

@@ -14,7 +14,6 @@ namespace TMPro
         CaplineLeft = 4097, Capline = 4098, CaplineRight = 4100
     }
     public enum TextWrappingModes { NoWrap = 0, Normal = 1, PreserveWhitespace = 2, PreserveWhitespaceNoWrap = 3 }
-    [System.Flags] public enum FontStyles { Normal = 0, Bold = 1, Italic = 2, Underline = 4, LowerCase = 8, UpperCase = 16, SmallCaps = 32, Strikethrough = 64 }
 
     public abstract class TMP_Text : MaskableGraphic
     {
@@ -23,8 +22,6 @@ namespace TMPro
         public float fontSize { get; set; } = 36f;
         public TextAlignmentOptions alignment { get; set; } = TextAlignmentOptions.TopLeft;
         public TextWrappingModes textWrappingMode { get; set; } = TextWrappingModes.Normal;
-        public FontStyles fontStyle { get; set; }
-        public void SetText(string text) => this.text = text;
     }
 
     public class TextMeshProUGUI : TMP_Text { }
@@ -33,7 +30,6 @@ namespace TMPro
     {
         public enum LineType { SingleLine, MultiLineSubmit, MultiLineNewline }
         public class OnChangeEvent : UnityEvent<string> { }
-        public class SubmitEvent : UnityEvent<string> { }
 
         string value = "";
         bool focused;
@@ -49,7 +45,6 @@ namespace TMPro
                 onValueChanged.Invoke(next);
             }
         }
-        public void SetTextWithoutNotify(string input) { value = Limit(input); if (textComponent) textComponent.text = value; }
         string Limit(string input)
         {
             input ??= "";
@@ -57,15 +52,12 @@ namespace TMPro
         }
         public int characterLimit { get; set; }
         public LineType lineType { get; set; }
-        public bool readOnly { get; set; }
         public TMP_Text textComponent { get; set; }
         public Graphic placeholder { get; set; }
         public OnChangeEvent onValueChanged { get; set; } = new OnChangeEvent();
-        public SubmitEvent onEndEdit { get; set; } = new SubmitEvent();
-        public SubmitEvent onSubmit { get; set; } = new SubmitEvent();
         public bool isFocused => focused && isActiveAndEnabled;
         public void ActivateInputField() => focused = interactable;
-        public void DeactivateInputField(bool clearSelection = false) { if (!focused) return; focused = false; onEndEdit.Invoke(value); }
+        public void DeactivateInputField(bool clearSelection = false) => focused = false;
         public override void Select() { base.Select(); ActivateInputField(); }
         protected virtual void OnDisable() => focused = false;
     }

@@ -22,9 +22,6 @@ namespace UnityEngine
         }
         public Transform parent { get => parentT; set => SetParent(value, true); }
         public Transform root => parentT is null ? this : parentT.root;
-        public int childCount => children.Count;
-        public Transform GetChild(int index) => children[index];
-        public int GetSiblingIndex() => parentT?.children.IndexOf(this) ?? 0;
         public void SetAsLastSibling() { if (parentT is null) return; parentT.children.Remove(this); parentT.children.Add(this); }
 
         public void SetParent(Transform newParent) => SetParent(newParent, true);
@@ -55,7 +52,6 @@ namespace UnityEngine
             return at;
         }
         public Vector3 TransformPoint(Vector3 point) => position + point;
-        public Vector3 InverseTransformPoint(Vector3 point) => point - position;
         public IEnumerator GetEnumerator() => children.ToArray().GetEnumerator();
 
         internal virtual void CopyTo(Transform to)
@@ -119,7 +115,6 @@ namespace UnityEngine
 
         /// <summary>Bottom-left, top-left, top-right, bottom-right, in world units (screen pixels).</summary>
         public void GetWorldCorners(Vector3[] corners) => Corners(corners, position);
-        public void GetLocalCorners(Vector3[] corners) => Corners(corners, Vector3.zero);
         void Corners(Vector3[] corners, Vector3 origin)
         {
             Rect r = rect;
@@ -144,8 +139,6 @@ namespace UnityEngine
         public RenderMode renderMode { get; set; } = RenderMode.ScreenSpaceOverlay;
         public Camera worldCamera { get; set; }
         public int sortingOrder { get; set; }
-        public bool overrideSorting { get; set; }
-        public float scaleFactor { get; set; } = 1f;
         public bool isRootCanvas => transform.parentT is null || transform.parentT.GetComponentInParent<Canvas>(true) is null;
         public Canvas rootCanvas => GetComponentsInParent<Canvas>(true).LastOrDefault() ?? this;
     }

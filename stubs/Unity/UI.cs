@@ -35,7 +35,6 @@ namespace UnityEngine.EventSystems
 {
     public abstract class UIBehaviour : MonoBehaviour
     {
-        public bool IsActive() => isActiveAndEnabled;
     }
 
     public class EventSystem : UIBehaviour
@@ -48,8 +47,6 @@ namespace UnityEngine.EventSystems
         }
         GameObject selected;
         public GameObject currentSelectedGameObject => selected ? selected : null;
-        public bool alreadySelecting => false;
-        public bool sendNavigationEvents { get; set; } = true;
         public void SetSelectedGameObject(GameObject selected) => this.selected = selected;
         protected virtual void Awake() { if (!currentSystem) currentSystem = this; }
         protected virtual void OnDestroy() { if (ReferenceEquals(currentSystem, this)) currentSystem = null; }
@@ -65,13 +62,10 @@ namespace UnityEngine.UI
     {
         public virtual Color color { get; set; } = Color.white;
         public bool raycastTarget { get; set; } = true;
-        public RectTransform rectTransform => transform as RectTransform;
-        public void SetAllDirty() { }
     }
 
     public abstract class MaskableGraphic : Graphic
     {
-        public bool maskable { get; set; } = true;
     }
 
     public class Image : MaskableGraphic
@@ -79,8 +73,6 @@ namespace UnityEngine.UI
         public enum Type { Simple, Sliced, Tiled, Filled }
         public Sprite sprite { get; set; }
         public Type type { get; set; }
-        public bool preserveAspect { get; set; }
-        public float fillAmount { get; set; } = 1f;
     }
 
     public class Selectable : UIBehaviour

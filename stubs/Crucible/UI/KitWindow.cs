@@ -22,7 +22,6 @@ public sealed class KitWindow
     public string Id { get; }
     /// <summary>The window's own RectTransform: content goes here, placed from its top-left.</summary>
     public RectTransform Panel { get; }
-    public bool IsModal => blocker != null;
     public bool IsOpen => Panel != null && Panel.gameObject.activeSelf;
 
     /// <summary>
