@@ -82,12 +82,9 @@ namespace ZalraRia.Barter.Runtime
             if (window == null) return;
             TMP_Text heading = KitCanvas.Text(window.Panel, "title", BarterText.Text("services_title"),
                 20f, Color.white, TextAlignmentOptions.TopLeft, false);
-            RectTransform rect = (RectTransform)heading.transform;
-            rect.anchorMin = rect.anchorMax = rect.pivot = new Vector2(0, 1);
-            rect.anchoredPosition = new Vector2(16, -16);
-            rect.sizeDelta = new Vector2(488, 30);
+            StoreUi.Place(heading.transform as RectTransform, 16, 16, 488, 30);
             status = KitCanvas.Text(window.Panel, "status", "", 15f, Color.white, TextAlignmentOptions.TopLeft, true);
-            ((RectTransform)status.transform).anchoredPosition = new Vector2(16, -56);
+            StoreUi.Place(status.transform as RectTransform, 16, 56, 488, 30);
             close = KitButton.Create(window.Panel, "services_close", BarterText.Text("services_close"),
                 () => window.Close(), new Vector2(16, 512), new Vector2(130, 34));
         }

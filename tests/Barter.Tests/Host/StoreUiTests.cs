@@ -10,8 +10,11 @@ public sealed class StoreUiTests : HostTest
     {
         Host.Start();
         Do("give Wood 30", "talk");
+        string filtered = Do("type barter_filter wood", "screen");
+        Assert.Contains("button barter_sell_0: > 30x Wood: 15 Coins", filtered);
+        Assert.DoesNotContain("x Amber:", filtered);
         // Offers: Amber (one a sale), all Wood lots, one Wood lot.
-        string chosen = Do("pad down", "pad down", "screen");
+        string chosen = Do("type barter_filter", "pad down", "pad down", "screen");
         Assert.Contains("button barter_sell_2: > 10x Wood: 5 Coins", chosen);
         string sold = Do("sell", "screen");
         Assert.Contains("Sold 10x Wood for 5 Coins.", sold);
