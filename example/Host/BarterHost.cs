@@ -99,8 +99,8 @@ public sealed class BarterHost
                 output.AppendLine(hovered == null ? "no " + argument + " held" : hovered.GetTooltip());
                 break;
             case "give":
-                GameHost.Give(argument, rest.Length > 0 ? int.Parse(rest.Split(' ')[0]) : 1,
-                    rest.Split(' ').Length > 1 ? int.Parse(rest.Split(' ')[1]) : 1);
+                string[] counts = rest.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+                GameHost.Give(argument, counts.Length > 0 ? int.Parse(counts[0]) : 1, counts.Length > 1 ? int.Parse(counts[1]) : 1);
                 break;
             case "key": ZoneSystem.instance.SetGlobalKey(argument); break;
             case "morning": EnvMan.instance.SkipToMorning(); break;

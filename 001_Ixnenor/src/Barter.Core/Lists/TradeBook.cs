@@ -67,8 +67,7 @@ public sealed class TradeBook
     /// <summary>What is wrong with <paramref name="text"/> as the named file; empty when it parses.</summary>
     public static IReadOnlyList<string> Problems(string fileName, string text)
     {
-        if (fileName != BuyFile && fileName != SellFile) return new[] { "Unknown trade list file '" + fileName + "'." };
-        try { Parse(new Dictionary<string, string> { [fileName] = text }); return Array.Empty<string>(); }
+        try { Parse(new Dictionary<string, string> { [fileName ?? ""] = text }); return Array.Empty<string>(); }
         catch (InvalidDataException ex) { return new[] { ex.Message }; }
     }
 

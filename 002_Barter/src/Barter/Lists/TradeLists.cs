@@ -165,8 +165,8 @@ internal static class TradeLists
         {
             string path = Path.Combine(BepInEx.Paths.ConfigPath, name);
             if (!File.Exists(path)) continue;
-            if (new FileInfo(path).Length > ListEditCodec.TextLimit)
-                throw new InvalidDataException(name + " exceeds " + ListEditCodec.TextLimit + " bytes.");
+            if (new FileInfo(path).Length > TradeBook.MaximumBytes)
+                throw new InvalidDataException(name + " exceeds 256 KiB.");
             files.Add(name, new UTF8Encoding(false, true).GetString(File.ReadAllBytes(path)).TrimStart('\uFEFF'));
         }
         return files;
