@@ -12,7 +12,7 @@ public class QuoteTests
 {
     sealed class World : ITradeContext
     {
-        public readonly Dictionary<string, int> Stacks = new() { ["Amber"] = 20, ["Sword"] = 1, ["Wood"] = 50, ["Ruby"] = 20, ["Ghost"] = 10, ["Trophy"] = 10 };
+        public readonly Dictionary<string, int> Stacks = new() { ["Amber"] = 20, ["Sword"] = 1, ["Wood"] = 50, ["Ruby"] = 20, ["Ghost"] = 10, ["Trophy"] = 10, ["Coins"] = 999 };
         public readonly HashSet<string> Known = new();
         public bool HasGlobalKey(string key) => false;
         public bool HasPlayerKey(string key) => key == "hunter";
@@ -25,7 +25,7 @@ public class QuoteTests
     static readonly TradeEntry[] SellList =
     {
         new("Amber", 10), new("Sword", 100), new("Sword", 300, quality: 3), new("Wood", 5, stack: 10), new("Ruby", 20, currency: "Silver"),
-        new("Ghost", 7, currency: "Missing"), new("Trophy", 40, requiredPlayerKey: "hunter"), new("Unknown", 1),
+        new("Ghost", 7, currency: "Missing"), new("Trophy", 40, requiredPlayerKey: "hunter"), new("Unknown", 1), new("Coins", 1),
     };
 
     static int ItemsPerSale(SellOffer o) => o.Kind switch { SellKind.Lot => o.Amount, SellKind.SingleLot => o.Stack, _ => 1 };
@@ -43,7 +43,7 @@ public class QuoteTests
         {
             new(1, "Amber", 7, 1, 20), new(2, "Sword", 1, 2, 1), new(3, "Amber", 5, 1, 20), new(4, "Sword", 1, 2, 1),
             new(5, "Wood", 25, 1, 50), new(6, "Wood", 8, 1, 50), new(7, "Ruby", 1, 1, 20), new(8, "Ghost", 3, 1, 10),
-            new(9, "Trophy", 1, 1, 10), new(10, "Wood", 12, 2, 50), new(11, "Sword", 1, 3, 1),
+            new(9, "Trophy", 1, 1, 10), new(10, "Wood", 12, 2, 50), new(11, "Sword", 1, 3, 1), new(12, "Coins", 50, 1, 999),
         };
         IReadOnlyList<SellOffer> offers = SellPlanner.Plan(held, SellPriceTable.Build(SellList, world),
             new SellSettings(0.8f, 0.5f), CurrencyOf);
@@ -70,6 +70,7 @@ public class QuoteTests
         Assert.False(Sells(sword, world, amount: 2, price: 240));
         Assert.False(Sells(offers[1], world, currency: "Coins"));
         Assert.False(Sells(offers[5], world, hasPlayer: false)); // needs the player's key
+        Assert.False(TradeQuoteRules.SellMatches(SellList, world, true, "Coins", 1, 1, 1, 999, 1, "Coins", 0.8f, 0.5f, CurrencyOf)); // not for itself
     }
 
     [Fact]

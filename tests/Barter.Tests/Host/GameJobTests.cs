@@ -52,6 +52,18 @@ public sealed class RecoveryTests : HostTest
         Assert.DoesNotContain("barter_recover", Do("screen"));
         Assert.Equal(4032, Balance);
         Assert.Equal(20, Count("Wood"));
+
+        // The inventory changed, so only the authority can settle it, once the reservation's 120 s have passed.
+        SaveSystem.SessionFlags = SaveSystemSessionFlags.JoinCodeMismatch;
+        try { Do("select 2", "buy"); }
+        finally { SaveSystem.SessionFlags = SaveSystemSessionFlags.None; }
+        Do("give Resin 3", "restart", "talk");
+        ZDO zdo = Haldor.GetComponent<ZNetView>().GetZDO();
+        Trading.PurseLedger ledger = Purses.ReadLedger(zdo, 0);
+        Assert.True(ledger.QuarantineExpired(System.DateTimeOffset.UtcNow.ToUnixTimeSeconds() + 120));
+        Purses.WriteLedger(zdo, ledger);
+        Assert.Contains("The trade was settled.", Do("click barter_recover"));
+        Assert.DoesNotContain("barter_recover", Do("screen"));
     }
 }
 

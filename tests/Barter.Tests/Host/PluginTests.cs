@@ -58,6 +58,7 @@ public sealed class TradeTests : HostTest
     public void BuyTakesThePriceAddsTheItemAndTheLedgerRecordsThePurse()
     {
         Host.Start();
+        Do("restart"); // the world is saved before its first trade
         Do("talk", "select 2", "buy");
         Assert.Equal(168, Count("Coins"));
         Assert.Equal(20, Count("Wood"));

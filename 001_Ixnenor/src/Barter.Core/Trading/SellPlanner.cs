@@ -22,7 +22,7 @@ public static class SellPlanner
                      .GroupBy(h => (h.Prefab, h.Quality)))
         {
             var (prefab, quality) = group.Key;
-            if (!prices.TryGet(prefab, quality, out var entry) || currencyOf(entry.Currency) is not string currency ||
+            if (!prices.TryGet(prefab, quality, out var entry) || currencyOf(entry.Currency) is not string currency || currency == prefab ||
                 !TryLotPrice(entry.Price, quality, settings.PriceFactor, settings.QualityMultiplier, out int lot)) continue;
             int n = entry.Stack;
             long total = Math.Min(int.MaxValue, group.Sum(h => (long)h.Stack));

@@ -39,7 +39,7 @@ public static class TradeQuoteRules
             quality <= 0 || lotSize <= 0 || maxStack <= 0 || price <= 0) return false;
         var entries = hasPlayer ? sellEntries : sellEntries.Where(e => e != null && e.RequiredPlayerKey.Length == 0);
         if (!SellPriceTable.Build(entries, context).TryGet(prefab, quality, out TradeEntry entry) ||
-            currencyOf(entry.Currency) != currency ||
+            currencyOf(entry.Currency) != currency || currency == prefab ||
             !SellPlanner.TryLotPrice(entry.Price, quality, sellFactor, qualityMultiplier, out int lot)) return false;
         if (lotSize != entry.Stack || amount % lotSize != 0 || (lotSize == 1 && amount != 1)) return false;
         return (long)lot * (amount / lotSize) == price;

@@ -50,6 +50,15 @@ internal static class AuthorityState
         }
     }
 
+    /// <summary>A world the server loads with no save yet gets its authority key at once.</summary>
+    internal static void WorldLoaded()
+    {
+        World? world = ZNet.World;
+        if (!IsAuthority || world == null || world.m_needsDB || FileHelpers.Exists(world.GetDBPath(), world.m_fileSource) ||
+            !CruciblePlugin.IsReady || !CruciblePlugin.Session.AuthorityReady) return;
+        Store.CreateKey(CruciblePlugin.Session.WorldId);
+    }
+
     internal static string Read(ZDO zdo, string field, string displayMirror = "")
     {
         using RefillTiming.Span measured = RefillTiming.Measure(RefillTiming.Operation.AuthorityRead);

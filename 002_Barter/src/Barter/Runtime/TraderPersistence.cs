@@ -117,7 +117,7 @@ internal static class ZNetScene_RPC_SpawnObject_BarterTrader
 [HarmonyPatch(typeof(ZNet), "ServerLoadWorld")]
 internal static class ZNet_ServerLoadWorld_BarterTraders
 {
-    private static void Postfix() { TraderAuthority.CaptureWorld(); }
+    private static void Postfix() { TraderAuthority.CaptureWorld(); AuthorityState.WorldLoaded(); }
 }
 
 [HarmonyPatch(typeof(ZNetView), "Awake")]

@@ -121,6 +121,8 @@ public sealed class AuthenticatedStateStore
         if (unverified) files.Delete(marker);
         return key;
     }
+    /// <summary>Makes the world's key now: a world new to this server is never taken for one saved before Barter.</summary>
+    public void CreateKey(long world) => Key(world, true);
     private Record Decode(string path, long world, byte[] key, string objectId = null, string field = null)
     {
         var bytes = files.Read(path, MaximumRecordBytes);
