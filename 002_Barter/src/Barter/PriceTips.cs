@@ -13,8 +13,10 @@ namespace ZalraRia.Barter.Runtime
             if (!Plugin.Active || !StoreGui.IsVisible() || StoreGui.instance == null || StoreGui.instance.m_trader == null) return;
             SellOffer offer = SellService.Offers.FirstOrDefault(candidate => candidate.Sources.Contains(__instance));
             if (offer == null) return;
-            __result += "\n" + BarterText.Format("tip_price", StoreGui.instance.m_trader.GetHoverName(), offer.PricePerItem,
-                Currencies.Name(TradeWorld.Item(offer.Currency)));
+            string trader = StoreGui.instance.m_trader.GetHoverName(), currency = Currencies.Name(TradeWorld.Item(offer.Currency));
+            __result += "\n" + (offer.Stack > 1
+                ? BarterText.Format("tip_price_lot", trader, offer.Price / offer.Lots, currency, offer.Stack)
+                : BarterText.Format("tip_price", trader, offer.PricePerItem, currency));
         }
     }
 }

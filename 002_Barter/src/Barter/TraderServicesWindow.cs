@@ -9,7 +9,7 @@ namespace ZalraRia.Barter.Runtime
 {
     /// <summary>
     /// The trader's services: buying back what was sold to this trader today, and repairs. One
-    /// button a row; the rows are rebuilt whenever the inventory or the trade lists change.
+    /// button a row, a page at a time; the rows are rebuilt whenever the inventory or the trade lists change.
     /// </summary>
     internal static class TraderServicesWindow
     {
@@ -17,7 +17,8 @@ namespace ZalraRia.Barter.Runtime
         private static KitWindow window;
         private static BarterModalInput input;
         private static TMP_Text status;
-        private static Button close;
+        private static Button close, previous, next;
+        private static int page;
         private static StoreGui store;
         private static readonly List<Button> rows = new List<Button>();
 
@@ -29,6 +30,7 @@ namespace ZalraRia.Barter.Runtime
             if (window == null) Create();
             if (window == null) return;
             store = opened;
+            page = 0;
             StoreUi.ModalOpened();
             window.Open();
             Refresh();
@@ -57,13 +59,19 @@ namespace ZalraRia.Barter.Runtime
                     Mathf.RoundToInt(offer.Item.m_durability), Mathf.RoundToInt(offer.Item.GetMaxDurability()), offer.Price,
                     Currencies.Name(TradeWorld.Item(offer.Currency))), () => RepairService.Repair(store, chosen));
             }
+            if (page > 0 && page * MaxRows >= used) { page = Math.Max(0, used - 1) / MaxRows; Refresh(); return; }
             status.text = used == 0 ? BarterText.Text("services_empty") : string.Empty;
+            previous.interactable = page > 0;
+            next.interactable = used > (page + 1) * MaxRows;
             input.Add(close, 0, MaxRows);
+            input.Add(previous, 1, MaxRows);
+            input.Add(next, 2, MaxRows);
         }
 
         private static void Row(int index, string name, string label, Action action)
         {
-            if (index >= MaxRows) return;
+            if (index / MaxRows != page) return;
+            index %= MaxRows;
             while (rows.Count <= index)
                 rows.Add(KitButton.Create(window.Panel, "service_" + rows.Count, "", null,
                     new Vector2(16, 56 + rows.Count * 40), new Vector2(488, 34)));
@@ -87,6 +95,10 @@ namespace ZalraRia.Barter.Runtime
             StoreUi.Place(status.transform as RectTransform, 16, 56, 488, 30);
             close = KitButton.Create(window.Panel, "services_close", BarterText.Text("services_close"),
                 () => window.Close(), new Vector2(16, 512), new Vector2(130, 34));
+            previous = KitButton.Create(window.Panel, "services_previous", BarterText.Text("previous"),
+                () => { page--; Refresh(); }, new Vector2(236, 512), new Vector2(130, 34));
+            next = KitButton.Create(window.Panel, "services_next", BarterText.Text("next"),
+                () => { page++; Refresh(); }, new Vector2(374, 512), new Vector2(130, 34));
         }
 
         internal static void Dispose()

@@ -1,3 +1,4 @@
+using System.Linq;
 using UnityEngine;
 using Xunit;
 
@@ -53,6 +54,17 @@ public sealed class StoreUiTests : HostTest
         Assert.Equal(10, Count("Amber"));
         Assert.Equal(200, Count("Coins"));
         Assert.DoesNotContain("buyback_0", Do("screen"));
+
+        // Eleven buybacks fill the first page; the repair row is on the next.
+        Do(new[] { "click services_close", "give Amber" }.Concat(Enumerable.Repeat("sell", 11)).ToArray());
+        string first = Do("click barter_services", "screen");
+        Assert.Contains("button buyback_10:", first);
+        Assert.DoesNotContain("repair_0", first);
+        string second = Do("click services_next", "screen");
+        Assert.Contains("button repair_0:", second);
+        Assert.DoesNotContain("buyback_0", second);
+        Assert.Contains("button buyback_0:", Do("click services_previous", "screen"));
+        Assert.Contains("button buyback_10:", Do("click services_next", "click repair_0", "screen")); // the emptied page gives way
     }
 
     [Fact]
@@ -72,6 +84,7 @@ public sealed class StoreUiTests : HostTest
         Host.Start();
         Assert.DoesNotContain("pays", Do("hover Amber"));
         Assert.Contains("Haldor pays 5 Coins each", Do("talk", "hover Amber"));
+        Assert.Contains("Haldor pays 5 Coins for 10", Do("give Wood 20", "hover Wood")); // one lot of 10
     }
 
     private static Vector3[] Box(Transform transform)
