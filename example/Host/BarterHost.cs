@@ -66,9 +66,22 @@ public sealed class BarterHost
     {
         string[] words = (line ?? "").Trim().Split(' ', 3, StringSplitOptions.RemoveEmptyEntries);
         if (words.Length == 0) return "";
+        var output = new StringBuilder();
+        try { Act(words, output); }
+        catch (Exception error) { output.AppendLine("exception: " + error.GetType().Name + ": " + error.Message); }
+        Frames(5);
+        List<string> shown = MessageHud.instance.m_shown;
+        for (; seen < shown.Count; seen++) output.AppendLine("message: " + shown[seen]);
+        foreach (string error in errors) output.AppendLine("exception: " + error);
+        errors.Clear();
+        return output.ToString();
+    }
+
+    /// <summary>What the player does; an exception is printed, as Unity logs it, and play goes on.</summary>
+    private void Act(string[] words, StringBuilder output)
+    {
         string argument = words.Length > 1 ? words[1] : "";
         string rest = words.Length > 2 ? words[2] : "";
-        var output = new StringBuilder();
         switch (words[0].ToLowerInvariant())
         {
             case "help": output.AppendLine(Help); break;
@@ -113,12 +126,6 @@ public sealed class BarterHost
             case "screen": Screen(output); break;
             default: output.AppendLine("unknown action; " + Help); break;
         }
-        Frames(5);
-        List<string> shown = MessageHud.instance.m_shown;
-        for (; seen < shown.Count; seen++) output.AppendLine("message: " + shown[seen]);
-        foreach (string error in errors) output.AppendLine("exception: " + error);
-        errors.Clear();
-        return output.ToString();
     }
 
     private static void Frames(int count)

@@ -17,7 +17,7 @@ public sealed class CyribexLog
         Name = string.IsNullOrEmpty(name) ? source.SourceName : name;
     }
 
-    /// <summary>The lowest severity written, for every product; Info unless raised or lowered.</summary>
+    /// <summary>The lowest severity written, for every product; Crucible's cfg sets it (Info by default).</summary>
     public static LogSeverity MinimumSeverity { get; set; } = LogSeverity.Info;
 
     public string Name { get; }

@@ -29,6 +29,8 @@ public sealed class CrucibleHost : BaseUnityPlugin
     private void Awake()
     {
         CrucibleLog.Source = Logger;
+        CyribexLog.MinimumSeverity = Config.Bind("Logging", "Minimum Severity", LogSeverity.Info,
+            "The lowest severity written to the log, for every product: Verbose, Debug, Info, Warning or Error.").Value;
         SessionTracker.Refresh();
         Plugin.IsReady = true;
     }

@@ -1,15 +1,10 @@
 using System.Linq;
-using BepInEx;
 using UnityEngine;
 using UnityEngine.UI;
 using Xunit;
 using ZalraRia.Barter.Runtime;
 
 namespace ZalraRia.Barter.Tests.Host;
-
-/// <summary>A stand-in for Traders Extended, the mod Barter steps aside for.</summary>
-[BepInPlugin("exampleauthor.TradersExtended", "Traders Extended", "1.0.0")]
-public sealed class TradersExtended : BaseUnityPlugin { }
 
 public sealed class CurrencyTests : HostTest
 {

@@ -1,19 +1,11 @@
 using System.IO;
 using System.Linq;
-using BepInEx;
 using HarmonyLib;
 using Xunit;
 using ZalraRia.Barter.Config;
 using ZalraRia.Barter.Runtime;
 
 namespace ZalraRia.Barter.Tests.Host;
-
-/// <summary>A stand-in for EpicLoot with its adventure mode on: the store belongs to it, so the ledger does not take over.</summary>
-[BepInPlugin("randyknapp.mods.epicloot", "Epic Loot", "0.10.0")]
-public sealed class EpicLootAdventure : BaseUnityPlugin
-{
-    public static bool IsAdventureModeEnabled() => true;
-}
 
 public sealed class StartTests : HostTest
 {
@@ -86,18 +78,20 @@ public sealed class TradeTests : HostTest
     [Fact]
     public void MorningRefillMovesThePurseAndShowsTheMessage()
     {
+        Config("com.cyribex.crucible.cfg", "[Logging]\nMinimum Severity = Debug\n");
         Host.Start();
         Do("talk", "click barter_sell_0", "sell");
         Assert.Equal(3995, Balance);
         string morning = Do("leave", "morning");
         Assert.Contains("The traders' purses were refilled this morning.", morning);
         Assert.Equal(4000, Balance);
+        Assert.Contains(Log, line => line.Contains("stall-timing event=morning-refill") && line.Contains(" refilled=1 "));
     }
 }
 
 public sealed class ValuableSaleTests : HostTest
 {
-    public ValuableSaleTests() : base(typeof(EpicLootAdventure)) { }
+    public ValuableSaleTests() : base(typeof(EpicLoot)) { }
 
     [Fact]
     public void ValuablesSellTheVanillaWayWhenTheLedgerDoesNotTakeOver()
