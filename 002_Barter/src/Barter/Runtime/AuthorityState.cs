@@ -27,7 +27,7 @@ internal static class AuthorityState
             string path = world.IsChunkedSave() ? Path.Combine(world.GetSaveDirectory(world.m_fileSource), "Barter.Authority") : world.GetDBPath() + ".Barter.Authority";
             if (store == null || storedWorld != world || storedPath != path || storedSource != world.m_fileSource)
             {
-                AuthenticatedStateStore created = new(path, world.m_fileSource == FileHelpers.FileSource.Cloud ? new WorldAuthorityStorage(world.m_fileSource) : null, world.m_needsDB || FileHelpers.Exists(world.GetDBPath(), world.m_fileSource));
+                AuthenticatedStateStore created = new(path, world.m_fileSource == FileHelpers.FileSource.Cloud ? new WorldAuthorityStorage(world.m_fileSource) : null, HasSave(world));
                 if (store != null && storedWorld == world)
                 {
                     // A CDB or other world directory can intentionally reuse a world name
@@ -54,10 +54,11 @@ internal static class AuthorityState
     internal static void WorldLoaded()
     {
         World? world = ZNet.World;
-        if (!IsAuthority || world == null || world.m_needsDB || FileHelpers.Exists(world.GetDBPath(), world.m_fileSource) ||
-            !CruciblePlugin.IsReady || !CruciblePlugin.Session.AuthorityReady) return;
+        if (!IsAuthority || world == null || HasSave(world) || !CruciblePlugin.IsReady || !CruciblePlugin.Session.AuthorityReady) return;
         Store.CreateKey(CruciblePlugin.Session.WorldId);
     }
+
+    private static bool HasSave(World world) => world.m_needsDB || FileHelpers.Exists(world.GetDBPath(), world.m_fileSource);
 
     internal static string Read(ZDO zdo, string field, string displayMirror = "")
     {
