@@ -121,9 +121,8 @@ namespace ZalraRia.Barter.Runtime
                 status.text = BarterText.Text("editor_failed");
                 return;
             }
-            originalText = text;
             bool fits = !available || ListEditCodec.FitsRequest(names[index], revision, text);
-            content.Text = fits ? text : "";
+            content.Text = originalText = fits ? text : "";
             content.SetUsable(fits);
             status.text = BarterText.Text("editor_help");
             save.interactable = available && fits;

@@ -1,3 +1,4 @@
+using System.Linq;
 using Xunit;
 
 namespace ZalraRia.Barter.Tests.Host;
@@ -29,5 +30,11 @@ public sealed class ListEditorTests : HostTest
         Do("wait 90");
         Assert.Contains("The list could not be saved", Do("type content " + Buy.Replace("50", "60"), "click editor_save", "screen"));
         Assert.Contains("Wood x20 for 40", Do("click editor_close", "leave", "talk", "screen"));
+
+        // A list too large to edit here still lets the editor move on to the next file.
+        Config("Barter.Buy.json", Buy.Replace("{\"prefab", string.Concat(Enumerable.Repeat("{\"prefab\":\"Wood\",\"price\":50},", 700)) + "{\"prefab"));
+        Do("wait 90");
+        Assert.Contains("This list is too large", Do("click barter_lists", "screen"));
+        Assert.Contains("Trade lists: Barter.Sell.json", Do("click next", "screen"));
     }
 }
