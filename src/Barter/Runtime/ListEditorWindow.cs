@@ -155,7 +155,7 @@ namespace ZalraRia.Barter.Runtime
             save.interactable = false;
             status.text = BarterText.Text("editor_pending");
             content.SetUsable(false);
-            bool submitted_ok = ListEditor.Submit(selected, revision, submitted, success =>
+            bool sent = ListEditor.Submit(selected, revision, submitted, success =>
             {
                 if (opened != generation || window == null) return;
                 content.SetUsable(true);
@@ -169,7 +169,7 @@ namespace ZalraRia.Barter.Runtime
                     revision = ListEditRules.Revision(TradeLists.Files);
                 }
             });
-            if (!submitted_ok)
+            if (!sent)
             {
                 content.SetUsable(true);
                 busy = false;

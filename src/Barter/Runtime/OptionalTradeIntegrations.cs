@@ -49,10 +49,10 @@ internal static class OptionalTradeIntegrations
                         if (function is null)
                             continue;
 
-                        if (!(function is Delegate del))
+                        if (!(function is Delegate callback))
                             throw new InvalidOperationException("Unexpected slot callback type.");
 
-                        if (ReferenceEquals(item, del.DynamicInvoke(player)))
+                        if (ReferenceEquals(item, callback.DynamicInvoke(player)))
                             return true;
                     }
                 }

@@ -46,9 +46,9 @@ internal static class SellService
         return;
       string    name  = TradeWorld.TraderName(trader);
       var    book  = TradeLists.Effective;
-      bool         cv    = Plugin.Settings.GetFor<bool>(Barter.Config.BarterSettings.Lists.CommonValuables, name);
+      bool commonValuables = Plugin.Settings.GetFor<bool>(Barter.Config.BarterSettings.Lists.CommonValuables, name);
       Barter.Trading.SellPriceTable prices = Barter.Trading.SellPriceTable.Build(
-        book.Sell(name, cv), TradeWorld.Instance);
+        book.Sell(name, commonValuables), TradeWorld.Instance);
       float  sellFactor    = Purses.SellFactor(trader);
       float  qualityFactor = Plugin.Settings.GetFor<float>(
         Barter.Config.BarterSettings.Lists.QualityPriceMultiplier, name);
@@ -115,8 +115,8 @@ internal static class SellService
   internal static bool CanSell(StoreGui store, out string reason)
   {
     reason      = string.Empty;
-    SellOffer o = selected;
-    if (busy || o is null || store == null || store.m_trader == null || Player.m_localPlayer == null)
+    SellOffer offer = selected;
+    if (busy || offer is null || store == null || store.m_trader == null || Player.m_localPlayer == null)
       return false;
     if (TradeAuthority.RecoveryBlocked || SafeTradeInventory.IsBlocked(Player.m_localPlayer.GetInventory()))
     {
@@ -128,14 +128,14 @@ internal static class SellService
       reason = BarterText.Text("trade_inventory_held");
       return false;
     }
-    if (SameCurrencyAsTrader(o, store) && !Purses.CanPay(store.m_trader, o.Price))
+    if (SameCurrencyAsTrader(offer, store) && !Purses.CanPay(store.m_trader, offer.Price))
     {
       reason = BarterText.Format("sell_trader_poor", store.m_trader.GetHoverName());
       return false;
     }
     if (!CanReceivePayment(Player.m_localPlayer.GetInventory(),
-      o.Sources.Cast<ItemDrop.ItemData>().ToList(), ItemsPerSale(o), o.Price,
-      TradeWorld.Item(o.Currency) ?? Currencies.Vanilla()))
+      offer.Sources.Cast<ItemDrop.ItemData>().ToList(), ItemsPerSale(offer), offer.Price,
+      TradeWorld.Item(offer.Currency) ?? Currencies.Vanilla()))
     {
       reason = BarterText.Text("sell_no_room");
       return false;
@@ -153,9 +153,9 @@ internal static class SellService
         Player.m_localPlayer?.Message(MessageHud.MessageType.Center, reason);
       return;
     }
-    SellOffer o = selected;
-    BeginSale(store, o.Sources.Cast<ItemDrop.ItemData>().ToList(), ItemsPerSale(o),
-      o.Price, TradeWorld.Item(o.Currency) ?? Currencies.Vanilla(), o.Prefab, o.Quality, o.Stack, false);
+    SellOffer offer = selected;
+    BeginSale(store, offer.Sources.Cast<ItemDrop.ItemData>().ToList(), ItemsPerSale(offer),
+      offer.Price, TradeWorld.Item(offer.Currency) ?? Currencies.Vanilla(), offer.Prefab, offer.Quality, offer.Stack, false);
   }
 
   internal static bool CanSellValuables(StoreGui store, out string reason)

@@ -76,14 +76,14 @@ internal static class TraderAuthority
     internal static void Received(ZDO zdo)
     {
         if (ZNet.instance == null || !ZNet.instance.IsServer() || zdo == null) return;
-        if (ReferenceEquals(manager, ZDOMan.instance) && anchors.TryGetValue(zdo.m_uid, out Anchor fix))
+        if (ReferenceEquals(manager, ZDOMan.instance) && anchors.TryGetValue(zdo.m_uid, out Anchor anchor))
         {
-            GameObject fixedPrefab = ZNetScene.instance?.GetPrefab(fix.Prefab);
-            bool featured = fixedPrefab != null && Purses.HasPurse(ZalraRia.Barter.Lists.TraderNames.Normalize(fixedPrefab.name));
-            if (featured || Allowed(zdo))
+            GameObject anchoredPrefab = ZNetScene.instance?.GetPrefab(anchor.Prefab);
+            bool hasPurse = anchoredPrefab != null && Purses.HasPurse(ZalraRia.Barter.Lists.TraderNames.Normalize(anchoredPrefab.name));
+            if (hasPurse || Allowed(zdo))
             {
-                zdo.SetPrefab(fix.Prefab); zdo.SetPosition(fix.Position); zdo.Persistent = true;
-                if (featured) zdo.SetOwner(ZDOMan.GetSessionID());
+                zdo.SetPrefab(anchor.Prefab); zdo.SetPosition(anchor.Position); zdo.Persistent = true;
+                if (hasPurse) zdo.SetOwner(ZDOMan.GetSessionID());
                 return;
             }
         }

@@ -21,10 +21,10 @@ internal static class BuybackService
             if (!Plugin.Active || !ZalraRia.Cyribex.Crucible.Plugin.Session.IsAuthority || trader == null || Player.m_localPlayer == null
                 || !Plugin.Settings.GetFor(BarterSettings.Services.BuybackEnabled,
                     TradeWorld.TraderName(trader))) return Array.Empty<BuybackOffer>();
-            var znv = trader.GetComponent<ZNetView>();
-            if (znv == null || !znv.IsValid()) return Array.Empty<BuybackOffer>();
+            var view = trader.GetComponent<ZNetView>();
+            if (view == null || !view.IsValid()) return Array.Empty<BuybackOffer>();
             string actor = Player.m_localPlayer.GetPlayerID().ToString(CultureInfo.InvariantCulture);
-            BuybackOffer[] rows = TradeFeatures.Read(znv.GetZDO()).Where(r => r.Actor == actor
+            BuybackOffer[] rows = TradeFeatures.Read(view.GetZDO()).Where(r => r.Actor == actor
                 && r.Expires > TradeFeatures.Day && r.ReservedBy.Length == 0).ToArray();
             foreach (BuybackOffer offer in rows)
             {
@@ -71,14 +71,14 @@ internal static class RepairService
         if (!Plugin.Active || !ZalraRia.Cyribex.Crucible.Plugin.Session.IsAuthority || trader == null || Player.m_localPlayer == null
             || !Plugin.Settings.GetFor(BarterSettings.Services.RepairEnabled, TradeWorld.TraderName(trader)))
             return rows;
-        string trader_name = TradeWorld.TraderName(trader); ItemDrop currency = Currencies.OfTrader(trader_name);
+        string traderName = TradeWorld.TraderName(trader); ItemDrop currency = Currencies.OfTrader(traderName);
         if (currency == null) return rows;
         foreach (ItemDrop.ItemData item in Player.m_localPlayer.GetInventory().GetAllItems())
         {
             if (item.m_dropPrefab == null || item.m_stack != 1 || !item.m_shared.m_useDurability || !item.m_shared.m_canBeReparied
                 || item.m_worldLevel < Game.m_worldLevel)
                 continue;
-            if (!ServiceRules.RepairPrice(Plugin.Settings.GetFor(BarterSettings.Services.RepairBasePrice, trader_name),
+            if (!ServiceRules.RepairPrice(Plugin.Settings.GetFor(BarterSettings.Services.RepairBasePrice, traderName),
                     item.m_quality, item.m_durability, item.GetMaxDurability(), Purses.BuyFactor(trader), out int price)) continue;
             try
             {
