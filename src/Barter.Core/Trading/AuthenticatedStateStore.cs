@@ -17,7 +17,7 @@ public interface IAuthorityStorage
 }
 public sealed class AuthenticatedStateStore
 {
-    private const int MaximumRecordBytes = 4198400;
+    internal const int MaximumRecordBytes = 4198400;
     public const int MaximumValueLength = 1048576;
 
     private sealed class Record

@@ -23,7 +23,7 @@ public sealed class PurseLedger
         reason = "InvalidReservation";
         if (string.IsNullOrEmpty(actor) || string.IsNullOrEmpty(token) ||
             string.IsNullOrEmpty(epoch) || string.IsNullOrEmpty(fingerprint) ||
-            delta < -2147483647L || delta > 2147483647L) return false;
+            delta < -int.MaxValue || delta > int.MaxValue) return false;
         if (Actor == actor && Token == token && Epoch == epoch)
         {
             reason = Pending && Fingerprint == fingerprint && Delta == delta
@@ -32,7 +32,7 @@ public sealed class PurseLedger
         }
         if (Pending) { reason = "TraderBusy"; return false; }
         if (Balance + System.Math.Min(delta, 0L) < 0) { reason = "TraderPoor"; return false; }
-        if (Balance + System.Math.Max(delta, 0L) > 2147483647L) { reason = "PurseOverflow"; return false; }
+        if (Balance + System.Math.Max(delta, 0L) > int.MaxValue) { reason = "PurseOverflow"; return false; }
         (Actor, Token, Epoch, Fingerprint, Delta) = (actor, token, epoch, fingerprint, delta);
         Balance += (int)System.Math.Min(delta, 0L);
         Pending = true; Committed = false; Quarantined = false; ReservedAt = System.DateTimeOffset.UtcNow.ToUnixTimeSeconds();
@@ -95,8 +95,8 @@ public sealed class PurseLedger
         if (version == 2) { ledger.Quarantined = reader.ReadBoolean(); ledger.ReservedAt = reader.ReadInt64(); }
         if (balance < 0 || ledger.ReservedAt < 0 ||
             (ledger.Quarantined && (ledger.Pending || ledger.Committed)) ||
-            ledger.Delta < -2147483647L || ledger.Delta > 2147483647L ||
-            (ledger.Pending && balance + System.Math.Abs(ledger.Delta) > 2147483647L) ||
+            ledger.Delta < -int.MaxValue || ledger.Delta > int.MaxValue ||
+            (ledger.Pending && balance + System.Math.Abs(ledger.Delta) > int.MaxValue) ||
             ledger.Actor.Length > 128 || ledger.Token.Length > 128 ||
             ledger.Epoch.Length > 128 || ledger.Fingerprint.Length > 128 ||
             stream.Position != stream.Length ||

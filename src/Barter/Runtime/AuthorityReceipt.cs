@@ -46,7 +46,7 @@ internal sealed class AuthorityReceipt
         if (receipt.Actor != ledger.Actor || receipt.Fingerprint != ledger.Fingerprint)
             throw new InvalidDataException("Prior settlement receipt mismatch");
         receipt.State = ledger.Quarantined ? (byte)4 :
-            receipt.State is (byte)5 or (byte)6 ? receipt.State : ledger.Committed ? (byte)1 : (byte)2;
+            receipt.State is 5 or 6 ? receipt.State : ledger.Committed ? (byte)1 : (byte)2;
         receipt.Applied = true;
         receipt.Save(zdo, ledger.Token);
     }

@@ -64,7 +64,7 @@ public sealed class BarterConfig
 
     public T Get<T>(BarterSetting<T> setting)
     {
-        var configured = (ConfigEntry<T>)(object)Entry(setting);
+        var configured = (ConfigEntry<T>)Entry(setting);
 
         if (setting.Scope != SettingScope.ServerAuthoritative)
             return setting.Normalize(configured.Value);

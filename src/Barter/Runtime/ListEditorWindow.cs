@@ -70,7 +70,7 @@ namespace ZalraRia.Barter.Runtime
                 BarterText.Text("editor_title"));
             if (content?.Input != null)
             {
-                content.Input.characterLimit = 45000;
+                content.Input.characterLimit = ListEditCodec.TextLimit;
                 content.Input.lineType = TMP_InputField.LineType.MultiLineNewline;
                 content.Input.textComponent.alignment = TextAlignmentOptions.TopLeft;
                 content.Input.textComponent.textWrappingMode = TextWrappingModes.NoWrap;

@@ -336,7 +336,7 @@ internal static class TradeAuthority
                     });
                 }
                 else Observe(CruciblePlugin.RequestClient.InvokeAsync<TradeRequest, bool>(
-                    "meadworks.barter.recover", pending.Request, CancellationToken.None), result =>
+                    BarterOperations.RecoverId, pending.Request, CancellationToken.None), result =>
                 {
                     bool settled = result != null && result.State == OperationState.Success && result.Reply;
                     if (settled) CloseAcknowledgedJournal(pending);

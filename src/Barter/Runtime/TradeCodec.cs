@@ -1,4 +1,5 @@
 using System;
+using ZalraRia.Barter.Trading;
 using ZalraRia.Cyribex.Crucible;
 
 namespace ZalraRia.Barter.Runtime
@@ -73,7 +74,7 @@ namespace ZalraRia.Barter.Runtime
             trade.Service = r.ReadByte(); trade.Receipt = r.ReadString(); trade.Snapshot = r.ReadString();
             if (stream.Position != stream.Length
                 || trade.Prefab.Length > 128 || trade.Currency.Length > 128 || trade.Token.Length > 128 || trade.Epoch.Length > 128
-                || trade.Service > 2 || trade.Receipt.Length > 128 || trade.Snapshot.Length > 32768)
+                || trade.Service > TradeService.Repair || trade.Receipt.Length > 128 || trade.Snapshot.Length > 32768)
             { throw new System.IO.InvalidDataException(); }
             return trade;
         }

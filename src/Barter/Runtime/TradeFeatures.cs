@@ -3,6 +3,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using ZalraRia.Barter.Trading;
 
 namespace ZalraRia.Barter.Runtime;
 
@@ -22,7 +23,7 @@ internal static class TradeFeatures
         var result = new List<BuybackOffer>();
         if (encoded.Length == 0)
             return result;
-        if (encoded.Length > 1_048_576)
+        if (encoded.Length > AuthenticatedStateStore.MaximumValueLength)
             throw new InvalidDataException("Escrow storage bound");
         using var stream = new MemoryStream(Convert.FromBase64String(encoded));
         using var reader = new BinaryReader(stream);
@@ -57,7 +58,7 @@ internal static class TradeFeatures
             writer.Write(row.Amount); writer.Write(row.Price); writer.Write(row.Expires); writer.Write(row.ReservedBy);
         }
         var encoded = Convert.ToBase64String(stream.ToArray());
-        if (encoded.Length > 1_048_576)
+        if (encoded.Length > AuthenticatedStateStore.MaximumValueLength)
             throw new InvalidDataException("Escrow full");
         AuthorityState.Write(zdo, "escrow", encoded);
         zdo.SetOwner(ZDOMan.GetSessionID());
@@ -69,7 +70,7 @@ internal static class TradeFeatures
         if (!inventoryVerified)
             return false;
         var name = TradeWorld.TraderName(trader);
-        if (request.Service == 1)
+        if (request.Service == TradeService.Buyback)
         {
             if (!request.Buy || !Plugin.Settings.GetFor(Config.BarterSettings.Services.BuybackEnabled, name))
                 return false;
@@ -79,7 +80,7 @@ internal static class TradeFeatures
             if (TradeItemSnapshot.Decode(request.Snapshot).Any(i => i.Item.m_equipped))
                 return false;
         }
-        else if (request.Service == 2)
+        else if (request.Service == TradeService.Repair)
         {
             if (!request.Buy || !Plugin.Settings.GetFor(Config.BarterSettings.Services.RepairEnabled, name) ||
                 request.Amount != 1 || request.LotSize != 1 || !TradeItemSnapshot.Matches(request))
@@ -104,7 +105,7 @@ internal static class TradeFeatures
     }
     internal static bool CanCapture(TradeRequest request, Trader trader, ZDO zdo)
     {
-        if (request.Service != 0 || request.Buy || request.Snapshot.Length == 0) return true;
+        if (request.Service != TradeService.Store || request.Buy || request.Snapshot.Length == 0) return true;
         if (!TradeItemSnapshot.Matches(request)) return false;
         if (TradeItemSnapshot.Decode(request.Snapshot).Any(i => i.Item.m_equipped)) return false;
         if (!Plugin.Settings.GetFor(Config.BarterSettings.Services.BuybackEnabled, TradeWorld.TraderName(trader))) return false;
@@ -116,12 +117,12 @@ internal static class TradeFeatures
         if (!inventoryVerified)
             return;
         var rows = Read(zdo);
-        if (request.Service == 1)
+        if (request.Service == TradeService.Buyback)
         {
             if (success) rows.RemoveAll(r => r.Id == request.Receipt && r.Actor == actor && r.ReservedBy == request.Token);
             else foreach (var row in rows) if (row.Id == request.Receipt && row.Actor == actor && row.ReservedBy == request.Token) row.ReservedBy = "";
         }
-        else if (success && request.Service == 0 && !request.Buy && request.Snapshot.Length > 0 && rows.All(r => r.Id != request.Token))
+        else if (success && request.Service == TradeService.Store && !request.Buy && request.Snapshot.Length > 0 && rows.All(r => r.Id != request.Token))
         {
             rows.RemoveAll(r => r.Expires <= Day && r.ReservedBy.Length == 0);
             rows.Add(new BuybackOffer { Id = request.Token, Actor = actor, Label = request.Prefab, Currency = request.Currency, Snapshot = request.Snapshot, Amount = request.Amount, Price = request.Price, Expires = Day + 1 });

@@ -92,7 +92,7 @@ internal sealed class WorldAuthorityStorage : IAuthorityStorage
         current = NativePath(current);
         backup = NativePath(backup);
         // Read the pending file first so the replacement can be verified against it.
-        byte[] expected = Read(pending, 4198400);
+        byte[] expected = Read(pending, AuthenticatedStateStore.MaximumRecordBytes);
         FileHelpers.ReplaceOldFile(current, pending, backup, Splatform.CloudStorageFileGrouping.Root, source);
         if (!Exists(current) || !Read(current, expected.Length).SequenceEqual(expected))
             throw new IOException("Authority storage replacement failed");

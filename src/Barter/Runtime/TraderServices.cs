@@ -44,7 +44,7 @@ internal static class BuybackService
         IReadOnlyList<SafeTradeInventory.Take> items = TradeItemSnapshot.Decode(current.Snapshot);
         TradeRequest request = new()
         {
-            Buy = true, Service = 1, Receipt = current.Id, Snapshot = current.Snapshot,
+            Buy = true, Service = TradeService.Buyback, Receipt = current.Id, Snapshot = current.Snapshot,
             Prefab = TradeWorld.PrefabName(items[0].Item), Quality = items[0].Item.m_quality,
             Amount = current.Amount, LotSize = current.Amount, Price = current.Price, Currency = current.Currency
         };
@@ -95,7 +95,7 @@ internal static class RepairService
         if (offer == null) return;
         RepairOffer current = Offers(store).FirstOrDefault(o => ReferenceEquals(o.Item, offer.Item));
         if (current == null || current.Price != offer.Price || current.Snapshot != offer.Snapshot) return;
-        TradeRequest request = new() { Buy = true, Service = 2, Snapshot = current.Snapshot,
+        TradeRequest request = new() { Buy = true, Service = TradeService.Repair, Snapshot = current.Snapshot,
             Prefab = TradeWorld.PrefabName(current.Item), Quality = current.Item.m_quality, Amount = 1, LotSize = 1,
             Price = current.Price, Currency = current.Currency };
         TraderServiceExchange.Run(store, request, inv =>
