@@ -18,7 +18,7 @@ namespace ZalraRia.Barter.Runtime
                 canvas.rootCanvas.transform is not RectTransform root) return;
             Camera camera = canvas.rootCanvas.renderMode == RenderMode.ScreenSpaceOverlay
                 ? null : canvas.rootCanvas.worldCamera;
-            if (!TryBox(root, camera, out PanelBox canvasBox) || !TryBox(overlay, camera, out PanelBox unitBox)) return;
+            if (!TryBox(root, camera, out PanelBox canvasBox) || !TryBox(overlay, camera, out PanelBox storeBox)) return;
             RectTransform sell = overlay.Find("Barter_sell") as RectTransform;
             RectTransform purse = overlay.Find("Barter_purse") as RectTransform;
             bool hasSell = TrySize(sell, camera, out float sellWidth, out float sellHeight, out float sellUnit);
@@ -26,7 +26,7 @@ namespace ZalraRia.Barter.Runtime
             float unitScale = 1f;
             if (hasSell) unitScale = Mathf.Max(unitScale, sellUnit);
             if (hasPurse) unitScale = Mathf.Max(unitScale, purseUnit);
-            OpenPlace place = SidePanelFit.PlaceBoth(Visible(canvasBox), unitBox,
+            OpenPlace place = SidePanelFit.PlaceBoth(Visible(canvasBox), storeBox,
                 hasSell, sellWidth, sellHeight,
                 hasPurse, purseWidth, purseHeight,
                 Gap * unitScale, KitSkin.PanelOverhang * unitScale);
